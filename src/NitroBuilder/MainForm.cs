@@ -98,8 +98,11 @@ namespace NitroBuilder
             {
                 // Spacing scales with DPI: at 96 DPI padding is 25 and gap 9; at 120 DPI they
                 // become 31 and 11.
-                int padding=Math.Max(20,(int)Math.Round(25*header.DeviceDpi/96.0));
-                int gap=Math.Max(8,(int)Math.Round(9*header.DeviceDpi/96.0));
+                // The DPI is read from the header's Graphics, as the Paint handler does, because
+                // Control.DeviceDpi is missing from Mono's Windows Forms.
+                float dpi; using(var screen=header.CreateGraphics()) dpi=screen.DpiX;
+                int padding=Math.Max(20,(int)Math.Round(25*dpi/96.0));
+                int gap=Math.Max(8,(int)Math.Round(9*dpi/96.0));
                 float titleSize=22; int usable=Math.Max(1,header.ClientSize.Width-padding*2);
                 // Steps the title down by 0.5 pt from 22 until it fits the usable width; if
                 // nothing above 11 fits, the loop ends at 11 without measuring it.
