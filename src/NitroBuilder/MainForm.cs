@@ -250,8 +250,8 @@ namespace NitroBuilder
                     Directory.CreateDirectory(path); var journal = Path.Combine(path, "NitroBuilder-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".log");
                     // Set from the worker thread; CopyLog reads it on the UI thread.
                     currentJournal = journal;
-                    // FileShare.Read lets CopyLog read the file while it is still open for
-                    // writing.
+                    // FileShare.Read lets CopyLog, which shares ReadWrite, read the file while it
+                    // is still open for writing.
                     using (var writer = new StreamWriter(new FileStream(journal, FileMode.CreateNew, FileAccess.Write, FileShare.Read), Run.Utf8))
                     using (var mirror = new Mirror(writer, delegate(string message) { Post(new Action(delegate { Append(message); })); }))
                     {
@@ -289,8 +289,10 @@ namespace NitroBuilder
             try
             {
                 // The journal file is preferred because Append trims the on-screen log; the box
-                // text is used only when there is no journal file.
-                var text=currentJournal!=null&&File.Exists(currentJournal)?File.ReadAllText(currentJournal,Run.Utf8):log.Text;
+                // text is used only when there is no journal file. FileShare.ReadWrite lets it open
+                // while the run's writer still holds the file; Run.Log flushes each line.
+                var text=log.Text;
+                if(currentJournal!=null&&File.Exists(currentJournal)) using(var reader=new StreamReader(new FileStream(currentJournal,FileMode.Open,FileAccess.Read,FileShare.ReadWrite),Run.Utf8)) text=reader.ReadToEnd();
                 if(text.Length==0) return;
                 Clipboard.SetText(text); SetStatus("Journal copié","Log copied");
             }
