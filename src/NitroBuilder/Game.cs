@@ -26,7 +26,7 @@ static class Game {
     var source = Path.GetFullPath(ipa);
     if (!Path.GetExtension(source).Equals(".ipa", StringComparison.OrdinalIgnoreCase)) throw new LocalError("Sélectionnez l’IPA 1.0.5.", "Select the 1.0.5 IPA.");
     var sourceHash = run.HashFile(source); run.Log("IPA SHA-256 " + sourceHash);
-    if (sourceHash != "26ec7c1d8869e64aadbf5899a663c77416164b94515a6ef7014e56a28781e4f2") throw new LocalError("Cette IPA ne correspond pas à la copie 1.0.5 prise en charge.", "This IPA differs from the supported 1.0.5 input.");
+    if (sourceHash != Run.IpaSha) throw new LocalError("Cette IPA ne correspond pas à la copie 1.0.5 prise en charge.", "This IPA differs from the supported 1.0.5 input.");
     string recipe = PipelineTools.RequiredFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "native-kit", "recipe.json"), "NITRO_BUILDER_AUTHORIZED_RECIPE");
     string worker = PipelineTools.RequiredFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "native-kit", "worker", "WindowsGameBuild20.py"), "GameBuild.py");
     IDictionary<string, string> environment;

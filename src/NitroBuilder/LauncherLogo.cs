@@ -18,7 +18,7 @@ static class LauncherLogo {
   internal static string Export(string source, string output, Run run) {
     byte[] archive;
     using (FileStream stream = Run.Open(source)) {
-      if (run.Hash(stream) != "26ec7c1d8869e64aadbf5899a663c77416164b94515a6ef7014e56a28781e4f2") throw new InvalidDataException("Unexpected IPA fingerprint.");
+      if (run.Hash(stream) != Run.IpaSha) throw new InvalidDataException("Unexpected IPA fingerprint.");
       // Hashing reads to the end of the stream, so it is rewound before the zip reader uses it;
       // leaveOpen true leaves closing it to the outer using.
       stream.Position = 0;

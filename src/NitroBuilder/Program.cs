@@ -74,7 +74,7 @@ namespace NitroBuilder
                             // Example: "--cli validate-ipa log.txt game.ipa" is four arguments.
                             // Only a file whose SHA-256 equals this one value is accepted.
                             if (args.Length != 4) return 64;
-                            if (run.HashFile(args[3]) != "26ec7c1d8869e64aadbf5899a663c77416164b94515a6ef7014e56a28781e4f2")
+                            if (run.HashFile(args[3]) != Run.IpaSha)
                                 throw new InvalidDataException("Unsupported Nitro Kart 2 IPA.");
                             output = "Nitro Kart 2 1.0.5";
                             break;
@@ -150,7 +150,7 @@ namespace NitroBuilder
                 finally { if (File.Exists(partial)) File.Delete(partial); }
             }
             else Check(target, run);
-            run.Log("SHA-256 14ee4790f13ce678a7ee82d97c45d4fb09bae281298eec51ed5580b7075023e5");
+            run.Log("SHA-256 " + Run.StandardSha);
             run.Step(1, 1, "ZIP Standard exporté", "Standard ZIP exported");
             return target;
         }
@@ -158,7 +158,7 @@ namespace NitroBuilder
         {
             Run.RequireRegular(path);
             // The length is compared first, so a wrong-sized file fails without being hashed.
-            if (new FileInfo(path).Length != 4020588 || run.HashFile(path) != "14ee4790f13ce678a7ee82d97c45d4fb09bae281298eec51ed5580b7075023e5")
+            if (new FileInfo(path).Length != 4020588 || run.HashFile(path) != Run.StandardSha)
                 throw new LocalError("L’empreinte du ZIP Standard diffère de la référence. Vérifiez le ZIP livré et la destination.",
                     "The Standard ZIP hash differs from the reference. Check the delivered ZIP and output folder.");
         }
@@ -529,7 +529,7 @@ namespace NitroBuilder
         {
             ipa = Path.GetFullPath(ipa);
             // The icon is restored only from the same supported IPA that validate-ipa accepts.
-            if (run.HashFile(ipa) != "26ec7c1d8869e64aadbf5899a663c77416164b94515a6ef7014e56a28781e4f2") throw new InvalidDataException("Expected the supported 1.0.5 IPA.");
+            if (run.HashFile(ipa) != Run.IpaSha) throw new InvalidDataException("Expected the supported 1.0.5 IPA.");
             var output = Path.GetFullPath(destination);
             if (Directory.Exists(output) || File.Exists(output)) throw new IOException("Choose a new icon output path.");
             var cache = Cache(run, isolated);
