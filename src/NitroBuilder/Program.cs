@@ -297,14 +297,14 @@ namespace NitroBuilder
                 return exact;
             }
             if (LegacyCacheRoot.Length <= 55) return LegacyCacheRoot;
-            var programData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             using (var hasher = System.Security.Cryptography.SHA256.Create())
             {
                 // The fallback folder name is the first 16 hex digits of SHA-256 over the
                 // upper-cased install path. Each install location thus gets its own cache, and
                 // case differences in the path map to the same one.
                 var identity = BitConverter.ToString(hasher.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Home.ToUpperInvariant()))).Replace("-", "").Substring(0, 16).ToLowerInvariant();
-                var fallback = Path.Combine(programData, "NK2", identity);
+                var fallback = Path.Combine(localAppData, "NK2", identity);
                 if (fallback.Length > 75) throw new PathTooLongException("Local application data path is too long for Android tools. Use a shorter Windows user profile or move the Builder to a short writable folder.");
                 return fallback;
             }

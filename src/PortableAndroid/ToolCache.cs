@@ -423,9 +423,9 @@ namespace PortableAndroid {
             // If the variable is an existing absolute file path its folder becomes the candidate;
             // otherwise the raw value is passed on, and Resolve drops it unless it is a rooted
             // path.
-            string texconv=Environment.GetEnvironmentVariable("NITRO_BUILDER_COMPRESSONATOR"),texconvDir=Path.IsPathRooted(texconv)&&File.Exists(texconv)?Path.GetDirectoryName(texconv):texconv;
-            string texconvRoot=Resolve(Compressonator,new[]{texconvDir},path=>Session.Hash(Path.Combine(path,"compressonatorcli.exe")) == "68eb6352585ef48471f3eec55926c333e637c1465091128f078bcb0c7ac6179b");
-            EnvironmentForTools["NITRO_BUILDER_COMPRESSONATOR"]=Path.Combine(texconvRoot,"compressonatorcli.exe");
+            string compressonatorCli=Environment.GetEnvironmentVariable("NITRO_BUILDER_COMPRESSONATOR"),compressonatorDir=Path.IsPathRooted(compressonatorCli)&&File.Exists(compressonatorCli)?Path.GetDirectoryName(compressonatorCli):compressonatorCli;
+            string compressonatorRoot=Resolve(Compressonator,new[]{compressonatorDir},path=>Session.Hash(Path.Combine(path,"compressonatorcli.exe")) == "68eb6352585ef48471f3eec55926c333e637c1465091128f078bcb0c7ac6179b");
+            EnvironmentForTools["NITRO_BUILDER_COMPRESSONATOR"]=Path.Combine(compressonatorRoot,"compressonatorcli.exe");
         }
         /// <summary>
         /// GhidraHome is also set here, so later code can read it without going through Prepare's
