@@ -185,7 +185,7 @@ static class Apk {
    // Checks the first four magic bytes, that byte 7 is zero, and that the header's file-size field
    // at offset 32 equals the real length.
    byte[] h=r.ReadBytes(112); if(h.Length!=112 || BitConverter.ToUInt32(h,0)!=0x0A786564 || h[7]!=0
-    || (long)BitConverter.ToUInt32(h,32)!=stream.Length) throw new InvalidDataException("Invalid DEX header or length.");
+    || BitConverter.ToUInt32(h,32)!=stream.Length) throw new InvalidDataException("Invalid DEX header or length.");
   }
  }
 }

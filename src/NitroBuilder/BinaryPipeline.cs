@@ -143,13 +143,13 @@ namespace NitroBuilder {
             // Table entries are 20 bytes in the 32-bit layout (five 32-bit fields) and 32 bytes in
             // the 64-bit one. From 1 to 32 entries are allowed, and the table must fit; e.g. 2
             // entries of 20 bytes need at least 48 bytes.
-            int stride = magic == 0xcafebabf ? 32 : 20; uint count = BigEndian(bytes, 4); if (count == 0 || count > 32 || 8L + (long)count * stride > bytes.Length) throw new InvalidDataException("Invalid universal Mach-O table.");
+            int stride = magic == 0xcafebabf ? 32 : 20; uint count = BigEndian(bytes, 4); if (count == 0 || count > 32 || 8L + count * stride > bytes.Length) throw new InvalidDataException("Invalid universal Mach-O table.");
             List<Image> images = new List<Image>();
             // In each entry the CPU type sits at pair, with offset and size following at record.
             // For 64-bit entries the high halves of offset and size must be zero so that both fit
             // in 32 bits. A slice must start after the table and end inside the buffer, and its
             // header CPU must agree with the table.
-            for (int i = 0; i < (long)count; i++) { int pair = 8 + i * stride, record = pair + 8; if (stride == 32 && (BigEndian(bytes, record) != 0 || BigEndian(bytes, record + 8) != 0)) throw new InvalidDataException("Universal Mach-O slice exceeds file limit."); uint offset = BigEndian(bytes, record + (stride == 32 ? 4 : 0)), size = BigEndian(bytes, record + (stride == 32 ? 12 : 4)); if (offset < 8L + (long)count * stride || (ulong)offset + size > (ulong)bytes.Length) throw new InvalidDataException("Universal Mach-O slice outside file."); Image image = ReadHeader(bytes, (int)offset, (int)size); image.Universal = true; if (image.Cpu != BigEndian(bytes, pair)) throw new InvalidDataException("Mismatched Mach-O slice CPU."); images.Add(image); }
+            for (int i = 0; i < count; i++) { int pair = 8 + i * stride, record = pair + 8; if (stride == 32 && (BigEndian(bytes, record) != 0 || BigEndian(bytes, record + 8) != 0)) throw new InvalidDataException("Universal Mach-O slice exceeds file limit."); uint offset = BigEndian(bytes, record + (stride == 32 ? 4 : 0)), size = BigEndian(bytes, record + (stride == 32 ? 12 : 4)); if (offset < 8L + count * stride || (ulong)offset + size > (ulong)bytes.Length) throw new InvalidDataException("Universal Mach-O slice outside file."); Image image = ReadHeader(bytes, (int)offset, (int)size); image.Universal = true; if (image.Cpu != BigEndian(bytes, pair)) throw new InvalidDataException("Mismatched Mach-O slice CPU."); images.Add(image); }
             return images.ToArray();
         }
 

@@ -125,7 +125,7 @@ namespace NitroBuilder
             header.Paint += delegate(object s, PaintEventArgs e)
             {
                 // Cell size scales with DPI, for example 15 px at 96 DPI and 19 px at 120 DPI.
-                Size size = header.ClientSize; int width = size.Width; int stone = Math.Max(1, (int)Math.Round(15 * e.Graphics.DpiX / 96.0));
+                int width = header.ClientSize.Width; int stone = Math.Max(1, (int)Math.Round(15 * e.Graphics.DpiX / 96.0));
                 int end = width - Math.Max(10, stone / 2);
                 // At most 15 columns are drawn, ending at end; start keeps them right of the
                 // title.
@@ -243,7 +243,7 @@ namespace NitroBuilder
             {
                 // If the token is already cancelled before the delegate starts, awaiting this
                 // throws OperationCanceledException and no journal is created.
-                await System.Threading.Tasks.Task.Run(delegate
+                await Task.Run(delegate
                 {
                     // The name combines a UTC timestamp with 8 hex digits of a GUID; CreateNew
                     // below throws rather than overwrite an existing file.
@@ -331,14 +331,14 @@ namespace NitroBuilder
             destination.Text=Path.Combine(Path.GetDirectoryName(path),"ui-operation");
             // Not awaited yet: StartAction runs synchronously up to its first await, so the busy
             // state can be checked right away.
-            var running=StartAction(delegate(string output,Run run){ System.Threading.Thread.Sleep(300); return "ok"; });
+            var running=StartAction(delegate(string output,Run run){ Thread.Sleep(300); return "ok"; });
             if(!cancel.Visible||!cancel.Enabled||apk.Enabled) throw new InvalidOperationException("Busy controls are incorrect.");
             CaptureWindow(Path.ChangeExtension(path,".busy.png"));
             await running;
             if(cancel.Visible||!apk.Enabled||!copyLog.Enabled) throw new InvalidOperationException("Idle controls were not restored.");
             // The sleep gives the cancel click time to land, and the token check then ends the run
             // as cancelled; "Cancelled" is expected in English because the language was switched.
-            var cancelling=StartAction(delegate(string output,Run run){ System.Threading.Thread.Sleep(300); run.Token.ThrowIfCancellationRequested(); return "unexpected"; });
+            var cancelling=StartAction(delegate(string output,Run run){ Thread.Sleep(300); run.Token.ThrowIfCancellationRequested(); return "unexpected"; });
             if(!cancel.Visible||!cancel.Enabled) throw new InvalidOperationException("Cancel action unavailable.");
             cancel.PerformClick(); await cancelling;
             if(cancel.Visible||!apk.Enabled||status.Text!="Cancelled") throw new InvalidOperationException("Cancellation did not restore idle controls.");

@@ -172,7 +172,7 @@ namespace NitroBuilder
         /// method and the local header offset. On success the stream is rewound to 0; on failure an
         /// InvalidDataException is thrown.
         /// </summary>
-        internal static System.Collections.Generic.Dictionary<string, uint> ReadCrcs(Stream input, int maximum = 1281, Action<string, int, long> visit = null)
+        internal static Dictionary<string, uint> ReadCrcs(Stream input, int maximum = 1281, Action<string, int, long> visit = null)
         {
             // 65557 is the 22-byte end record plus the largest possible 65535-byte comment.
             // Reading that much of the tail always covers the record.
@@ -184,7 +184,7 @@ namespace NitroBuilder
             // Scans backward for the end record's signature. A match counts only if its
             // comment-length field equals the bytes that follow the record. This stops a
             // signature-like byte run inside a comment from being taken for the record.
-            for (; end >= 0 && (BitConverter.ToUInt32(tail, end) != 101010256 || BitConverter.ToUInt16(tail, end + 20) != length - end - 22); end--) ;
+            for (; end >= 0 && (BitConverter.ToUInt32(tail, end) != 0x06054b50 || BitConverter.ToUInt16(tail, end + 20) != length - end - 22); end--) ;
             // Both disk-number fields must be zero, so split or spanned archives are refused.
             if (end < 0 || BitConverter.ToUInt16(tail, end + 4) != 0 || BitConverter.ToUInt16(tail, end + 6) != 0) throw new InvalidDataException("Invalid single-disk ZIP directory.");
             int count = BitConverter.ToUInt16(tail, end + 10);
@@ -194,7 +194,7 @@ namespace NitroBuilder
             // directory must also end exactly where the end record begins. Example: a directory
             // starting at 1000 and 500 bytes long needs the record at 1500.
             if (count < 2 || count > maximum || count != BitConverter.ToUInt16(tail, end + 8) || start + entriesLength != finish) throw new InvalidDataException("Incorrect ZIP directory size or count.");
-            var crcs = new System.Collections.Generic.Dictionary<string, uint>(StringComparer.Ordinal);
+            var crcs = new Dictionary<string, uint>(StringComparer.Ordinal);
             input.Position = start; var header = new byte[46];
             for (int entry = 0; entry < count; entry++)
             {
@@ -211,7 +211,7 @@ namespace NitroBuilder
                 // bit set, a method other than stored (0) or deflate (8), a local header that
                 // cannot fit before the directory, or a name of 0 or more than 260 bytes. It also
                 // rejects an entry that overruns the directory or gives a nonzero starting disk.
-                if (BitConverter.ToUInt32(header, 0) != 33639248 || (flags & 0x2041) != 0 || (method != 0 && method != 8) || offset + 30 > start || (nameLength == 0 || nameLength > 260 || input.Position + nameLength + extraLength > finish) || BitConverter.ToUInt16(header, 34) != 0) throw new InvalidDataException("Unsupported ZIP directory entry.");
+                if (BitConverter.ToUInt32(header, 0) != 0x02014b50 || (flags & 0x2041) != 0 || (method != 0 && method != 8) || offset + 30 > start || (nameLength == 0 || nameLength > 260 || input.Position + nameLength + extraLength > finish) || BitConverter.ToUInt16(header, 34) != 0) throw new InvalidDataException("Unsupported ZIP directory entry.");
                 // Names are decoded as UTF-8 for every entry, whatever the flags say.
                 var buffer = new byte[nameLength]; ReadExact(input, buffer, buffer.Length); var name = Run.Utf8.GetString(buffer);
                 if (crcs.ContainsKey(name)) throw new InvalidDataException("Duplicate ZIP directory entry: " + name);

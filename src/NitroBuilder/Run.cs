@@ -72,7 +72,7 @@ namespace NitroBuilder {
         /// The declared uncompressed length is checked before and after decompression, so an entry
         /// whose data is shorter than declared is also rejected.
         /// </summary>
-        internal byte[] ReadEntry(System.IO.Compression.ZipArchiveEntry entry,int limit){if(entry==null||entry.Length>limit)throw new InvalidDataException("Missing or oversized ZIP entry.");using(Stream z=entry.Open())using(MemoryStream m=new MemoryStream()){Copy(z,m,limit);if(m.Length!=entry.Length)throw new InvalidDataException("Incorrect ZIP entry length.");return m.ToArray();}}
+        internal byte[] ReadEntry(ZipArchiveEntry entry,int limit){if(entry==null||entry.Length>limit)throw new InvalidDataException("Missing or oversized ZIP entry.");using(Stream z=entry.Open())using(MemoryStream m=new MemoryStream()){Copy(z,m,limit);if(m.Length!=entry.Length)throw new InvalidDataException("Incorrect ZIP entry length.");return m.ToArray();}}
         internal static Stream Resource(string name){Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream(name);if(s==null)throw new InvalidDataException("Missing application resource: "+name);return s;}
         /// <summary>
         /// The key is the first 24 hex characters of a SHA-256 over a fixed prefix, the operation

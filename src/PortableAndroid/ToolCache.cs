@@ -222,7 +222,7 @@ namespace PortableAndroid {
             return info.Length==0 && (info.Attributes&FileAttributes.ReparsePoint)==0;
         }
         private string Acquire(Package package){
-            var token=Session.Token; token.ThrowIfCancellationRequested();
+            Session.Token.ThrowIfCancellationRequested();
             string downloads=Directory.CreateDirectory(Path.Combine(Root,"downloads")).FullName;
             string zip=Path.Combine(downloads,package.Name+".zip"), partial=zip+".part";
             // A finished zip that no longer validates is quarantined so it is downloaded again
@@ -434,7 +434,7 @@ namespace PortableAndroid {
         private void SetGhidra(){ GhidraHome=ResolveGhidra(); EnvironmentForTools["NITRO_BUILDER_GHIDRA"]=GhidraHome; }
 
         private static IEnumerable<string> JavaCandidates(){
-            string env=Environment.GetEnvironmentVariable("JAVA_HOME"); yield return env;
+            yield return Environment.GetEnvironmentVariable("JAVA_HOME");
             // Android Studio's bundled runtime under Program Files is tried after JAVA_HOME.
             yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"Android/Android Studio/jbr");
             foreach(string item in (Environment.GetEnvironmentVariable("PATH")??"").Split(';')){
