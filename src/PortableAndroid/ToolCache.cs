@@ -391,10 +391,9 @@ namespace PortableAndroid {
         internal void PrepareArtwork(){
             // Pillow gets no local candidates, so it always comes from the cache or a download.
             PreparePython(); EnvironmentForTools["NITRO_BUILDER_PILLOW"]=Resolve(Pillow,new string[0]);
-            string real=Environment.GetEnvironmentVariable("NITRO_BUILDER_REALESRGAN");
             // The variable is used directly as the candidate folder, and all three required files
             // must match pinned hashes before it is used.
-            EnvironmentForTools["NITRO_BUILDER_REALESRGAN"]=Resolve(RealEsrgan,new[]{real},root=>Session.Hash(Path.Combine(root,RealEsrgan.Required[0])) == "07e49f7cbb4ede01ae4dd4c399d3a7e5846e3d2085c3128eff881e55cb7b1a0c" && Session.Hash(Path.Combine(root,RealEsrgan.Required[1])) == "35330ececcea33b6c397a72548e788d5d53becee4734c50b7fada36e89f10a86" && Session.Hash(Path.Combine(root,RealEsrgan.Required[2])) == "713ee713b0353afaa27976f0563a64a5043bd70b9bd8936c2e26e25ebcdbcddf");
+            EnvironmentForTools["NITRO_BUILDER_REALESRGAN"]=Resolve(RealEsrgan,new[]{Environment.GetEnvironmentVariable("NITRO_BUILDER_REALESRGAN")},root=>Session.Hash(Path.Combine(root,RealEsrgan.Required[0])) == "07e49f7cbb4ede01ae4dd4c399d3a7e5846e3d2085c3128eff881e55cb7b1a0c" && Session.Hash(Path.Combine(root,RealEsrgan.Required[1])) == "35330ececcea33b6c397a72548e788d5d53becee4734c50b7fada36e89f10a86" && Session.Hash(Path.Combine(root,RealEsrgan.Required[2])) == "713ee713b0353afaa27976f0563a64a5043bd70b9bd8936c2e26e25ebcdbcddf");
         }
         internal void PrepareGame(bool restoreIcon){
             SetGhidra();
